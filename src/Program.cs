@@ -19,8 +19,9 @@ static async Task Run(string[] args)
             CancellationToken.None));
         return;
     }
-    // Any other start needs args[0]. With no arguments this line throws before the loop begins.
-    var service = new LauncherService(args[0]);
+    // Any other start takes args[0] as the project root. With no arguments the root is found
+    // from the app folder, as the launcher front end installs it.
+    var service = new LauncherService(args.Length > 0 ? args[0] : LauncherService.LocateProject());
     var account = new AccountClient(service.Data);
     var game = new NativeGame(service);
     // Progress events and the game-started event can fire on other threads. Locking each write

@@ -25,6 +25,23 @@ public sealed class AccountClient
     public long? MonthlyIncome { get; private set; }
     public long? MonthlyExpense { get; private set; }
     public string? WalletMonth { get; private set; }
+    public AccountClient(string data)
+    {
+        configPath = Path.Combine(data, "account-service.json");
+        cachePath = Path.Combine(data, "account-session.bin");
+        if (!File.Exists(cachePath))
+            return;
+        // The saved session is restored so a restarted helper still knows the player. A cache
+        // that can't be read or decrypted (written for another baseUrl, or damaged) is dropped.
+        try
+        {
+            using var doc = JsonDocument.Parse(ProtectedData.Unprotect(File.ReadAllBytes(cachePath),
+                Encoding.UTF8.GetBytes(Endpoint()!.AbsoluteUri), DataProtectionScope.CurrentUser));
+            ReadSession(doc.RootElement);
+            Expire();
+        }
+        catch { Clear(); }
+    }
     /// <summary>
     /// True only when the config file can be read and holds a valid baseUrl. A missing file, bad
     /// JSON or an invalid URL all report false instead of throwing.
