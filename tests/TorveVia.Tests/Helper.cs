@@ -1,4 +1,6 @@
 using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
 using System.Text.Json;
 
 namespace TorveVia.Tests;
@@ -19,6 +21,14 @@ public sealed class Helper : IDisposable
     {
         Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(Root, PackLock))!);
         File.Copy(Path.Combine(Repository, PackLock), Path.Combine(Root, PackLock));
+    }
+
+    /// <summary>Points the helper at an account service, as launcher/data/account-service.json does.</summary>
+    public Helper UseAccounts(string baseUrl)
+    {
+        Directory.CreateDirectory(Data);
+        File.WriteAllText(Path.Combine(Data, "account-service.json"), JsonSerializer.Serialize(new { baseUrl }));
+        return this;
     }
 
     /// <summary>Runs an assembly built beside the tests with dotnet, its stdin and stdout piped.</summary>
@@ -71,5 +81,34 @@ public sealed class Helper : IDisposable
     {
         Stop();
         Directory.Delete(Root, true);
+    }
+}
+
+/// <summary>The account service stand-in, stubs/AccountServer, on a free loopback port.</summary>
+public sealed class AccountService : IDisposable
+{
+    private readonly Process process;
+    public string Url { get; }
+
+    public AccountService()
+    {
+        var free = new TcpListener(IPAddress.Loopback, 0);
+        free.Start();
+        Url = $"http://127.0.0.1:{((IPEndPoint)free.LocalEndpoint).Port}/";
+        free.Stop();
+        process = Helper.Run("AccountServer.dll", Url);
+        // Its first line says that it listens.
+        process.StandardOutput.ReadLine();
+    }
+
+    public static string Nickname() => "p" + Guid.NewGuid().ToString("N")[..12];
+
+    public static string Command(int id, string action, string nickname, string password) =>
+        JsonSerializer.Serialize(new { id, action, nickname, password, repeat = password });
+
+    public void Dispose()
+    {
+        process.Kill();
+        process.Dispose();
     }
 }

@@ -1,0 +1,109 @@
+using System.Text.Json;
+
+namespace TorveVia.Tests;
+
+public class AccountTests(AccountService service) : IClassFixture<AccountService>
+{
+    private static readonly string Png = Convert.ToBase64String([0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A, 0, 0, 0, 13]);
+
+    private Helper Start() => new Helper().UseAccounts(service.Url).Start();
+
+    /// <summary>A helper in which a new player has registered, and so signed in.</summary>
+    private async Task<(Helper, string)> Registered()
+    {
+        var helper = Start();
+        var nickname = AccountService.Nickname();
+        Assert.True((await helper.Send(AccountService.Command(1, "register", nickname, "secret"))).GetProperty("ok").GetBoolean());
+        return (helper, nickname);
+    }
+
+    [Fact]
+    public async Task RegisterSignsInWithTheProfileAndWallet()
+    {
+        using var helper = Start();
+        var nickname = AccountService.Nickname();
+        var result = (await helper.Send(AccountService.Command(1, "register", nickname, "secret"))).GetProperty("result");
+        Assert.Equal(nickname, result.GetProperty("nickname").GetString());
+        Assert.Equal(0, result.GetProperty("balance").GetInt64());
+        Assert.Equal(0, result.GetProperty("monthlyIncome").GetInt64());
+        Assert.Equal(0, result.GetProperty("playedSeconds").GetInt64());
+        Assert.Equal(JsonValueKind.String, result.GetProperty("registeredAt").ValueKind);
+        Assert.Equal("Этот ник уже занят.", Helper.Error(await helper.Send(AccountService.Command(2, "register", nickname, "secret")), 2));
+    }
+
+    [Fact]
+    public async Task LoginRefusesAWrongPasswordAndSignsInWithTheRightOne()
+    {
+        var (registered, nickname) = await Registered();
+        registered.Dispose();
+        using var helper = Start();
+        Assert.Equal("Неверный ник или пароль.", Helper.Error(await helper.Send(AccountService.Command(1, "login", nickname, "wrong")), 1));
+        var result = (await helper.Send(AccountService.Command(2, "login", nickname, "secret"))).GetProperty("result");
+        Assert.Equal(nickname, result.GetProperty("nickname").GetString());
+    }
+
+    [Fact]
+    public async Task ProfileIsRestoredAfterARestart()
+    {
+        var (helper, nickname) = await Registered();
+        using (helper)
+        {
+            helper.Start();
+            var result = (await helper.Send("""{"id":5,"action":"profile"}""")).GetProperty("result");
+            Assert.Equal(nickname, result.GetProperty("nickname").GetString());
+            Assert.Equal(0, result.GetProperty("balance").GetInt64());
+        }
+    }
+
+    [Fact]
+    public async Task SkinIsUploadedAndABrokenOneRefused()
+    {
+        var (helper, _) = await Registered();
+        using (helper)
+        {
+            var result = (await helper.Send(JsonSerializer.Serialize(new { id = 2, action = "skin", png = Png }))).GetProperty("result");
+            Assert.Equal(Png, result.GetProperty("skinPng").GetString());
+            Helper.Error(await helper.Send("""{"id":3,"action":"skin","png":"not base64!"}"""), 3);
+            Assert.True((await helper.Send("""{"id":4,"action":"profile"}""")).GetProperty("ok").GetBoolean());
+        }
+    }
+
+    [Fact]
+    public async Task LogoutForgetsTheSession()
+    {
+        var (helper, _) = await Registered();
+        using (helper)
+        {
+            var result = (await helper.Send("""{"id":2,"action":"logout"}""")).GetProperty("result");
+            Assert.Equal(JsonValueKind.Null, result.GetProperty("nickname").ValueKind);
+            Assert.False(File.Exists(Path.Combine(helper.Data, "account-session.bin")));
+        }
+    }
+
+    [Fact]
+    public async Task ASessionCacheIsNotRestoredOnceBaseUrlChanges()
+    {
+        using var helper = new Helper().UseAccounts(service.Url);
+        var nickname = AccountService.Nickname();
+        var client = new AccountClient(helper.Data);
+        await client.Register(nickname, "secret", "secret");
+        await client.Login(nickname, "secret");
+        helper.UseAccounts("https://accounts.torvevia.example/");
+        Assert.Null(new AccountClient(helper.Data).Nickname);
+        Assert.False(File.Exists(Path.Combine(helper.Data, "account-session.bin")));
+    }
+
+    [Theory]
+    [InlineData("https://accounts.torvevia.example/", true)]
+    [InlineData("http://127.0.0.1:8765/", true)]
+    [InlineData("http://localhost:8765/", false)]
+    [InlineData("https://accounts.torvevia.example/v1/", false)]
+    [InlineData("https://accounts.torvevia.example/?next=1", false)]
+    [InlineData("https://user:secret@accounts.torvevia.example/", false)]
+    public void ValidateEndpointAllowsOnlyABareSecureOrLoopbackOrigin(string url, bool allowed)
+    {
+        Assert.Null(AccountClient.ValidateEndpoint(" "));
+        if (allowed) Assert.Equal(new Uri(url), AccountClient.ValidateEndpoint(url));
+        else Assert.Throws<ArgumentException>(() => AccountClient.ValidateEndpoint(url));
+    }
+}
