@@ -31,6 +31,15 @@ public sealed class Helper : IDisposable
         return this;
     }
 
+    /// <summary>Copies the Java stand-in to tools/java under the root; returns its javaw.exe.</summary>
+    public string AddJava()
+    {
+        var bin = Directory.CreateDirectory(Path.Combine(Root, "tools", "java", "jdk-21", "bin")).FullName;
+        foreach (var file in Directory.GetFiles(Path.Combine(Repository, "stubs", "java", "bin")))
+            File.Copy(file, Path.Combine(bin, Path.GetFileName(file)));
+        return Path.Combine(bin, "javaw.exe");
+    }
+
     /// <summary>Runs an assembly built beside the tests with dotnet, its stdin and stdout piped.</summary>
     public static Process Run(string assembly, params string[] arguments)
     {
