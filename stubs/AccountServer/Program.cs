@@ -96,8 +96,8 @@ sealed class Account(string nickname, string password)
     public string? Skin { get; set; }
     public string SkinModel { get; set; } = "classic";
     // Play time and wallet figures; a new account starts at 0 and nothing here changes them.
-    public long PlayedSeconds { get; set; }
-    public long Balance { get; set; }
-    public long Income { get; set; }
-    public long Expense { get; set; }
+    public long PlayedSeconds { get; }
+    public long Balance { get; }
+    public long Income { get; }
+    public long Expense { get; }
 }
