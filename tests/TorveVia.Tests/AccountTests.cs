@@ -8,33 +8,35 @@ public class AccountTests(AccountService service) : IClassFixture<AccountService
 
     private Helper Start() => new Helper().UseAccounts(service.Url).Start();
 
-    /// <summary>A helper in which a new player has registered, and so signed in.</summary>
-    private async Task<(Helper, string)> Registered()
+    /// <summary>A helper in which a new player has registered, and so signed in, with the reply's result.</summary>
+    private async Task<(Helper, string, JsonElement)> Registered()
     {
         var helper = Start();
         var nickname = AccountService.Nickname();
-        Assert.True((await helper.Send(AccountService.Command(1, "register", nickname, "secret"))).GetProperty("ok").GetBoolean());
-        return (helper, nickname);
+        var reply = await helper.Send(AccountService.Command(1, "register", nickname, "secret"));
+        Assert.True(reply.GetProperty("ok").GetBoolean());
+        return (helper, nickname, reply.GetProperty("result"));
     }
 
     [Fact]
     public async Task RegisterSignsInWithTheProfileAndWallet()
     {
-        using var helper = Start();
-        var nickname = AccountService.Nickname();
-        var result = (await helper.Send(AccountService.Command(1, "register", nickname, "secret"))).GetProperty("result");
-        Assert.Equal(nickname, result.GetProperty("nickname").GetString());
-        Assert.Equal(0, result.GetProperty("balance").GetInt64());
-        Assert.Equal(0, result.GetProperty("monthlyIncome").GetInt64());
-        Assert.Equal(0, result.GetProperty("playedSeconds").GetInt64());
-        Assert.Equal(JsonValueKind.String, result.GetProperty("registeredAt").ValueKind);
-        Assert.Equal("Этот ник уже занят.", Helper.Error(await helper.Send(AccountService.Command(2, "register", nickname, "secret")), 2));
+        var (helper, nickname, result) = await Registered();
+        using (helper)
+        {
+            Assert.Equal(nickname, result.GetProperty("nickname").GetString());
+            Assert.Equal(0, result.GetProperty("balance").GetInt64());
+            Assert.Equal(0, result.GetProperty("monthlyIncome").GetInt64());
+            Assert.Equal(0, result.GetProperty("playedSeconds").GetInt64());
+            Assert.Equal(JsonValueKind.String, result.GetProperty("registeredAt").ValueKind);
+            Assert.Equal("Этот ник уже занят.", Helper.Error(await helper.Send(AccountService.Command(2, "register", nickname, "secret")), 2));
+        }
     }
 
     [Fact]
     public async Task LoginRefusesAWrongPasswordAndSignsInWithTheRightOne()
     {
-        var (registered, nickname) = await Registered();
+        var (registered, nickname, _) = await Registered();
         registered.Dispose();
         using var helper = Start();
         Assert.Equal("Неверный ник или пароль.", Helper.Error(await helper.Send(AccountService.Command(1, "login", nickname, "wrong")), 1));
@@ -45,7 +47,7 @@ public class AccountTests(AccountService service) : IClassFixture<AccountService
     [Fact]
     public async Task ProfileIsRestoredAfterARestart()
     {
-        var (helper, nickname) = await Registered();
+        var (helper, nickname, _) = await Registered();
         using (helper)
         {
             helper.Start();
@@ -58,7 +60,7 @@ public class AccountTests(AccountService service) : IClassFixture<AccountService
     [Fact]
     public async Task SkinIsUploadedAndABrokenOneRefused()
     {
-        var (helper, _) = await Registered();
+        var (helper, _, _) = await Registered();
         using (helper)
         {
             var result = (await helper.Send(JsonSerializer.Serialize(new { id = 2, action = "skin", png = Png }))).GetProperty("result");
@@ -71,7 +73,7 @@ public class AccountTests(AccountService service) : IClassFixture<AccountService
     [Fact]
     public async Task LogoutForgetsTheSession()
     {
-        var (helper, _) = await Registered();
+        var (helper, _, _) = await Registered();
         using (helper)
         {
             var result = (await helper.Send("""{"id":2,"action":"logout"}""")).GetProperty("result");
