@@ -38,17 +38,19 @@ while (true)
     switch (path)
     {
         case "/v1/auth/register":
-            if (Text("nickname").Trim() == "" || Text("password") == "") return Refuse(400, "Укажи ник и пароль.");
-            if (Text("repeat") != Text("password")) return Refuse(400, "Пароли не совпадают.");
-            if (accounts.ContainsKey(Text("nickname"))) return Refuse(409, "Этот ник уже занят.");
-            accounts[Text("nickname")] = new Account(Text("nickname"), Text("password"));
-            return (200, new { nickname = Text("nickname") });
+            var (nickname, password) = (Text("nickname"), Text("password"));
+            if (nickname.Trim() == "" || password == "") return Refuse(400, "Укажи ник и пароль.");
+            if (Text("repeat") != password) return Refuse(400, "Пароли не совпадают.");
+            if (accounts.ContainsKey(nickname)) return Refuse(409, "Этот ник уже занят.");
+            accounts[nickname] = new Account(nickname, password);
+            return (200, new { nickname });
         case "/v1/auth/login":
             if (!accounts.TryGetValue(Text("nickname"), out var found) || found.Password != Text("password"))
                 return Refuse(400, "Неверный ник или пароль.");
             var token = NewToken();
-            sessions[token] = (found, DateTimeOffset.UtcNow + lifetime);
-            return (200, new { nickname = found.Nickname, token, expiresAt = sessions[token].Expires, skinPngBase64 = found.Skin });
+            var expiresAt = DateTimeOffset.UtcNow + lifetime;
+            sessions[token] = (found, expiresAt);
+            return (200, new { nickname = found.Nickname, token, expiresAt, skinPngBase64 = found.Skin });
     }
     // The remaining actions need a live session token.
     var bearer = authorization?.StartsWith("Bearer ") == true ? authorization["Bearer ".Length..] : "";
