@@ -86,9 +86,11 @@ public sealed class AccountClient
     }
     private void ReadSession(JsonElement data)
     {
-        // Wallet figures from an earlier account must not carry over to the new session.
-        Balance = MonthlyIncome = MonthlyExpense = null;
+        // Profile and wallet figures from an earlier account must not carry over to the new session.
+        PlayedSeconds = Balance = MonthlyIncome = MonthlyExpense = null;
+        RegisteredAt = null;
         WalletMonth = null;
+        SkinModel = "classic";
         Nickname = data.GetProperty("nickname").GetString();
         token = data.GetProperty("token").GetString();
         expires = data.GetProperty("expiresAt").GetDateTimeOffset();
@@ -115,7 +117,8 @@ public sealed class AccountClient
         {
             Balance = balance;
             MonthlyIncome = monthlyIncome;
-            MonthlyExpense = w.TryGetProperty("expense", out var expense) && expense.TryGetInt64(out var monthlyExpense) && monthlyExpense >= 0
+            MonthlyExpense = w.TryGetProperty("expense", out var expense) && expense.ValueKind == JsonValueKind.Number
+                && expense.TryGetInt64(out var monthlyExpense) && monthlyExpense >= 0
                 ? monthlyExpense : null;
             WalletMonth = w.TryGetProperty("month", out var month) ? month.GetString() : null;
         }
@@ -169,11 +172,10 @@ public sealed class AccountClient
         {
             Balance = balance;
             MonthlyIncome = monthlyIncome;
-            MonthlyExpense = w.TryGetProperty("expense", out var expense) && expense.TryGetInt64(out var monthlyExpense) && monthlyExpense >= 0
+            MonthlyExpense = w.TryGetProperty("expense", out var expense) && expense.ValueKind == JsonValueKind.Number
+                && expense.TryGetInt64(out var monthlyExpense) && monthlyExpense >= 0
                 ? monthlyExpense : null;
-            // Unlike ReadProfile, here "month" is required, and a missing one throws after balance
-            // and income are already set.
-            WalletMonth = w.GetProperty("month").GetString();
+            WalletMonth = w.TryGetProperty("month", out var month) ? month.GetString() : null;
         }
     }
     public async Task<JsonElement> MediaAction(string projectRoot, object request)

@@ -156,82 +156,88 @@ public sealed class LauncherService
         var target = Installed ? Instance : Path.Combine(Data, "instances", ".torvevia-install-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(Path.Combine(target, ".minecraft", "mods"));
         var mods = Pack.Mods.Where(m => m.Client).ToList();
-        using var http = new HttpClient();
-        http.DefaultRequestHeaders.UserAgent.ParseAdd("TorveViaLauncher/0.1");
-        for (var i = 0; i < mods.Count; i++)
+        try
         {
+            using var http = new HttpClient();
+            http.DefaultRequestHeaders.UserAgent.ParseAdd("TorveViaLauncher/0.1");
+            for (var i = 0; i < mods.Count; i++)
+            {
+                token.ThrowIfCancellationRequested();
+                var mod = mods[i];
+                // The percentage stays below 100 during the loop. For example, mod 49 of 50 reports 49
+                // * 100 / 50 = 98. The final 100 is reported only after the move.
+                progress.Report((i * 100 / mods.Count, "Проверка: " + mod.Name));
+                // SHA-512 in hex is 64 bytes, or 128 characters. A missing or shorter value stops the
+                // install, since Matches would otherwise compare against a string that can never equal
+                // a full hash.
+                if (!mod.Hashes.TryGetValue("sha512", out var expected) || expected.Length != 128)
+                    throw new InvalidDataException("Не задана контрольная сумма: " + mod.Name);
+                var dest = SafeModPath(Path.Combine(target, ".minecraft", "mods"), mod.File);
+                // A file already matching the expected SHA-512 is skipped, which makes a repair rerun
+                // cheap and leaves only missing or corrupted files to replace.
+                if (await Matches(dest, expected, token)) continue;
+                // Each copy or download goes to a unique temporary name and replaces the destination
+                // only after its hash is confirmed. A mismatched or interrupted file never takes the
+                // place of a good one.
+                var temp = dest + ".partial-" + Guid.NewGuid().ToString("N");
+                var source = SafeModPath(Path.Combine(PackRoot, "client", "mods"), mod.File);
+                if (await Matches(source, expected, token))
+                {
+                    await using var input = File.OpenRead(source);
+                    await using var output = new FileStream(temp, FileMode.CreateNew);
+                    await input.CopyToAsync(output, token);
+                }
+                else
+                {
+                    // Files are only fetched from the Modrinth CDN over HTTPS. Any other URL in the
+                    // lock file stops the install instead of being followed.
+                    if (!Uri.TryCreate(mod.Url, UriKind.Absolute, out var download) ||
+                        download.Scheme != "https" || download.Host != "cdn.modrinth.com")
+                        throw new InvalidDataException("Недопустимый источник загрузки мода.");
+                    progress.Report((i * 100 / mods.Count, "Загрузка: " + mod.Name));
+                    await using var input = await http.GetStreamAsync(download, token);
+                    await using var output = new FileStream(temp, FileMode.CreateNew);
+                    await input.CopyToAsync(output, token);
+                }
+                if (!await Matches(temp, expected, token)) throw new InvalidDataException("Контрольная сумма не совпала: " + mod.Name);
+                File.Move(temp, dest, true);
+            }
+            var config = Path.Combine(target, ".minecraft", "config");
+            Directory.CreateDirectory(config);
+            foreach (var name in new[] { "lithium.properties", "modernfix-mixins.properties" })
+            {
+                var src = Path.Combine(PackRoot, "client", "config", name);
+                var dst = Path.Combine(config, name);
+                if (File.Exists(src) && !File.Exists(dst)) File.Copy(src, dst);
+            }
+            var options = Path.Combine(target, ".minecraft", "options.txt");
+            if (!File.Exists(options)) await File.WriteAllTextAsync(options,
+                "lang:ru_ru\nrenderDistance:8\nsimulationDistance:4\nmaxFps:60\nenableVsync:true\ngraphicsMode:0\nrenderClouds:false\nparticles:1\nentityDistanceScaling:0.75\n", token);
+            AtomicWrite(Path.Combine(target, "mmc-pack.json"), JsonSerializer.Serialize(new
+            {
+                formatVersion = 1,
+                components = new object[]
+                {
+                    new { uid = "net.minecraft", version = Pack.Minecraft, important = true },
+                    new { uid = "net.neoforged", version = Pack.NeoForge, important = true }
+                }
+            }, Json));
+            WriteLoaderPatch(target);
+            WriteInstanceSettings(target);
+            // The ownership marker is written last among the profile files, so Installed becomes true
+            // only after mods, configs, pack description, loader patch and settings all exist.
+            AtomicWrite(Path.Combine(target, "torvevia-owned.json"), JsonSerializer.Serialize(new
+            {
+                version = Pack.Version, installedAt = DateTimeOffset.Now
+            }, Json));
             token.ThrowIfCancellationRequested();
-            var mod = mods[i];
-            // The percentage stays below 100 during the loop. For example, mod 49 of 50 reports 49
-            // * 100 / 50 = 98. The final 100 is reported only after the move.
-            progress.Report((i * 100 / mods.Count, "Проверка: " + mod.Name));
-            // SHA-512 in hex is 64 bytes, or 128 characters. A missing or shorter value stops the
-            // install, since Matches would otherwise compare against a string that can never equal
-            // a full hash.
-            if (!mod.Hashes.TryGetValue("sha512", out var expected) || expected.Length != 128)
-                throw new InvalidDataException("Не задана контрольная сумма: " + mod.Name);
-            var dest = SafeModPath(Path.Combine(target, ".minecraft", "mods"), mod.File);
-            // A file already matching the expected SHA-512 is skipped, which makes a repair rerun
-            // cheap and leaves only missing or corrupted files to replace.
-            if (await Matches(dest, expected, token)) continue;
-            // Each copy or download goes to a unique temporary name and replaces the destination
-            // only after its hash is confirmed. A mismatched or interrupted file never takes the
-            // place of a good one.
-            var temp = dest + ".partial-" + Guid.NewGuid().ToString("N");
-            var source = SafeModPath(Path.Combine(PackRoot, "client", "mods"), mod.File);
-            if (await Matches(source, expected, token))
-            {
-                await using var input = File.OpenRead(source);
-                await using var output = new FileStream(temp, FileMode.CreateNew);
-                await input.CopyToAsync(output, token);
-            }
-            else
-            {
-                // Files are only fetched from the Modrinth CDN over HTTPS. Any other URL in the
-                // lock file stops the install instead of being followed.
-                if (!Uri.TryCreate(mod.Url, UriKind.Absolute, out var download) ||
-                    download.Scheme != "https" || download.Host != "cdn.modrinth.com")
-                    throw new InvalidDataException("Недопустимый источник загрузки мода.");
-                progress.Report((i * 100 / mods.Count, "Загрузка: " + mod.Name));
-                await using var input = await http.GetStreamAsync(download, token);
-                await using var output = new FileStream(temp, FileMode.CreateNew);
-                await input.CopyToAsync(output, token);
-            }
-            if (!await Matches(temp, expected, token)) throw new InvalidDataException("Контрольная сумма не совпала: " + mod.Name);
-            File.Move(temp, dest, true);
+            // The staging folder is moved only after the final cancellation check. Once Directory.Move
+            // succeeds, the profile counts as installed.
+            if (target != Instance) Directory.Move(target, Instance);
         }
-        var config = Path.Combine(target, ".minecraft", "config");
-        Directory.CreateDirectory(config);
-        foreach (var name in new[] { "lithium.properties", "modernfix-mixins.properties" })
-        {
-            var src = Path.Combine(PackRoot, "client", "config", name);
-            var dst = Path.Combine(config, name);
-            if (File.Exists(src) && !File.Exists(dst)) File.Copy(src, dst);
-        }
-        var options = Path.Combine(target, ".minecraft", "options.txt");
-        if (!File.Exists(options)) await File.WriteAllTextAsync(options,
-            "lang:ru_ru\nrenderDistance:8\nsimulationDistance:4\nmaxFps:60\nenableVsync:true\ngraphicsMode:0\nrenderClouds:false\nparticles:1\nentityDistanceScaling:0.75\n", token);
-        AtomicWrite(Path.Combine(target, "mmc-pack.json"), JsonSerializer.Serialize(new
-        {
-            formatVersion = 1,
-            components = new object[]
-            {
-                new { uid = "net.minecraft", version = Pack.Minecraft, important = true },
-                new { uid = "net.neoforged", version = Pack.NeoForge, important = true }
-            }
-        }, Json));
-        WriteLoaderPatch(target);
-        WriteInstanceSettings(target);
-        // The ownership marker is written last among the profile files, so Installed becomes true
-        // only after mods, configs, pack description, loader patch and settings all exist.
-        AtomicWrite(Path.Combine(target, "torvevia-owned.json"), JsonSerializer.Serialize(new
-        {
-            version = Pack.Version, installedAt = DateTimeOffset.Now
-        }, Json));
-        token.ThrowIfCancellationRequested();
-        // The staging folder is moved only after the final cancellation check. Once Directory.Move
-        // succeeds, the profile counts as installed.
-        if (target != Instance) Directory.Move(target, Instance);
+        // A failed or cancelled fresh install deletes its staging folder, so retries don't leave
+        // partial profiles behind.
+        catch { if (target != Instance) Directory.Delete(target, true); throw; }
         Log("Клиентская сборка установлена и проверена: " + mods.Count + " файлов.");
         progress.Report((100, "Сборка готова. Войдите в Microsoft и нажмите «Играть»."));
     }
@@ -382,7 +388,7 @@ public sealed class LauncherService
             WriteInstanceSettings(Instance);
         }
         PrepareBackendSettings();
-        Process.Start(PrismCommand(launch));
+        Process.Start(PrismCommand(launch))?.Dispose();
         Log(launch ? "Запуск Minecraft передан Prism." : "Открыто окно подключения Microsoft.");
     }
 

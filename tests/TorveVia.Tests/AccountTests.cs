@@ -1,3 +1,4 @@
+using System.Net;
 using System.Text.Json;
 
 namespace TorveVia.Tests;
@@ -42,6 +43,34 @@ public class AccountTests(AccountService service) : IClassFixture<AccountService
         Assert.Equal("Неверный ник или пароль.", Helper.Error(await helper.Send(AccountService.Command(1, "login", nickname, "wrong")), 1));
         var result = (await helper.Send(AccountService.Command(2, "login", nickname, "secret"))).GetProperty("result");
         Assert.Equal(nickname, result.GetProperty("nickname").GetString());
+    }
+
+    [Fact]
+    public async Task LoginKeepsTheWalletWhenTheServiceGivesNoExpense()
+    {
+        // A service of its own that answers the login and then a profile whose wallet has no expense.
+        var url = AccountService.FreeUrl();
+        using var listener = new HttpListener { Prefixes = { url } };
+        listener.Start();
+        var answers = new object[]
+        {
+            new { nickname = "Steve", token = "token", expiresAt = DateTimeOffset.UtcNow.AddHours(1) },
+            new { nickname = "Steve", wallet = new { status = "ready", balance = 5, income = 2, expense = (long?)null, month = "2026-12" } }
+        };
+        var served = Task.Run(async () =>
+        {
+            foreach (var answer in answers)
+            {
+                var context = await listener.GetContextAsync();
+                await JsonSerializer.SerializeAsync(context.Response.OutputStream, answer);
+                context.Response.Close();
+            }
+        });
+        using var helper = new Helper().UseAccounts(url).Start();
+        var result = (await helper.Send(AccountService.Command(1, "login", "Steve", "secret"))).GetProperty("result");
+        Assert.Equal(5, result.GetProperty("balance").GetInt64());
+        Assert.Equal(JsonValueKind.Null, result.GetProperty("monthlyExpense").ValueKind);
+        await served;
     }
 
     [Fact]

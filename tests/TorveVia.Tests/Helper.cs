@@ -101,13 +101,20 @@ public sealed class AccountService : IDisposable
 
     public AccountService()
     {
-        var free = new TcpListener(IPAddress.Loopback, 0);
-        free.Start();
-        Url = $"http://127.0.0.1:{((IPEndPoint)free.LocalEndpoint).Port}/";
-        free.Stop();
+        Url = FreeUrl();
         process = Helper.Run("AccountServer.dll", Url);
         // Its first line says that it listens.
         process.StandardOutput.ReadLine();
+    }
+
+    /// <summary>An http address on a loopback port that is free now.</summary>
+    public static string FreeUrl()
+    {
+        var free = new TcpListener(IPAddress.Loopback, 0);
+        free.Start();
+        var url = $"http://127.0.0.1:{((IPEndPoint)free.LocalEndpoint).Port}/";
+        free.Stop();
+        return url;
     }
 
     public static string Nickname() => "p" + Guid.NewGuid().ToString("N")[..12];
