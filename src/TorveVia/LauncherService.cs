@@ -3,9 +3,6 @@ using System.Net.Sockets;
 using System.Security.AccessControl;
 using System.Security.Cryptography;
 using System.Security.Principal;
-using System.Runtime.CompilerServices;
-using System.Runtime.Versioning;
-using System.Reflection;
 using System.Text.Json;
 
 namespace TorveVia;

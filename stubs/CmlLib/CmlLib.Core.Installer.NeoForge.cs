@@ -2,7 +2,6 @@
 // the package is not served here and NeoForge's download servers are out of reach. Install only
 // writes the version file versions/neoforge-<v>/neoforge-<v>.json that inherits from Minecraft.
 using System.Text.Json;
-using CmlLib.Core;
 using CmlLib.Core.Installer.NeoForge.Installers;
 using CmlLib.Core.Installers;
 
