@@ -6,9 +6,9 @@ static async Task Run(string[] args)
 {
     // A UTF-8 encoding without a byte-order mark, so the first JSON line on either stream does not
     // begin with a BOM that the other side would have to strip.
-    var p = new UTF8Encoding(false);
-    Console.OutputEncoding = p;
-    Console.InputEncoding = p;
+    var utf8 = new UTF8Encoding(false);
+    Console.OutputEncoding = utf8;
+    Console.InputEncoding = utf8;
     // A diagnostic mode that needs exactly three extra arguments. It prints one result and exits
     // without entering the command loop.
     if (args.Length == 4 && args[0] == "--network-self-test")

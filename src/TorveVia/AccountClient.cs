@@ -61,26 +61,26 @@ public sealed class AccountClient
     {
         if (string.IsNullOrWhiteSpace(text))
             return null;
-        if (!Uri.TryCreate(text, UriKind.Absolute, out var u)
-            || u.UserInfo != "" || u.Query != "" || u.Fragment != "" || u.AbsolutePath != "/")
+        if (!Uri.TryCreate(text, UriKind.Absolute, out var uri)
+            || uri.UserInfo != "" || uri.Query != "" || uri.Fragment != "" || uri.AbsolutePath != "/")
             throw new ArgumentException("Неверный адрес сервиса аккаунтов.");
         // Plain http is allowed only for a literal loopback IP such as 127.0.0.1. A host name like
         // "localhost" is not parsed as an IP, so it still needs https.
-        var local = System.Net.IPAddress.TryParse(u.Host, out var a) && System.Net.IPAddress.IsLoopback(a);
-        if (u.Scheme != "https" && !(u.Scheme == "http" && local))
+        var local = IPAddress.TryParse(uri.Host, out var address) && IPAddress.IsLoopback(address);
+        if (uri.Scheme != "https" && !(uri.Scheme == "http" && local))
             throw new ArgumentException("Для сервиса аккаунтов требуется HTTPS.");
-        return u;
+        return uri;
     }
     private Uri? Endpoint()
     {
         using var doc = JsonDocument.Parse(File.ReadAllText(configPath));
         return ValidateEndpoint(doc.RootElement.GetProperty("baseUrl").GetString());
     }
-    public async Task Register(string n, string p, string repeat)
-    { await Send("register", new { nickname = n, password = p, repeat }); }
-    public async Task Login(string n, string p)
+    public async Task Register(string nickname, string password, string repeat)
+    { await Send("register", new { nickname, password, repeat }); }
+    public async Task Login(string nickname, string password)
     {
-        ReadSession(await Send("login", new { nickname = n, password = p }));
+        ReadSession(await Send("login", new { nickname, password }));
         SaveSession();
     }
     private void ReadSession(JsonElement data)
@@ -96,18 +96,18 @@ public sealed class AccountClient
         SkinPngBase64 = data.TryGetProperty("skinPngBase64", out var s) && s.ValueKind == JsonValueKind.String
             ? s.GetString() : null;
     }
-    private void ReadProfile(JsonElement d)
+    private void ReadProfile(JsonElement profile)
     {
-        SkinPngBase64 = d.TryGetProperty("skinPngBase64", out var s) && s.ValueKind == JsonValueKind.String
+        SkinPngBase64 = profile.TryGetProperty("skinPngBase64", out var s) && s.ValueKind == JsonValueKind.String
             ? s.GetString() : null;
-        RegisteredAt = d.TryGetProperty("registeredAt", out var r) ? r.GetDateTimeOffset() : null;
-        PlayedSeconds = d.TryGetProperty("playedSeconds", out var ps) && ps.ValueKind == JsonValueKind.Number ? ps.GetInt64() : null;
-        SkinModel = d.TryGetProperty("skinModel", out var sm) ? sm.GetString() ?? "classic" : "classic";
+        RegisteredAt = profile.TryGetProperty("registeredAt", out var r) ? r.GetDateTimeOffset() : null;
+        PlayedSeconds = profile.TryGetProperty("playedSeconds", out var ps) && ps.ValueKind == JsonValueKind.Number ? ps.GetInt64() : null;
+        SkinModel = profile.TryGetProperty("skinModel", out var sm) ? sm.GetString() ?? "classic" : "classic";
         Balance = MonthlyIncome = MonthlyExpense = null;
         WalletMonth = null;
         // Wallet figures are shown only when status is "ready" and both balance and income are
         // non-negative integers that fit in a long. Otherwise all of them stay null.
-        if (d.TryGetProperty("wallet", out var w) && w.ValueKind == JsonValueKind.Object
+        if (profile.TryGetProperty("wallet", out var w) && w.ValueKind == JsonValueKind.Object
             && w.TryGetProperty("status", out var status) && status.GetString() == "ready"
             && w.TryGetProperty("balance", out var b) && b.ValueKind == JsonValueKind.Number
             && b.TryGetInt64(out var balance) && balance >= 0
@@ -141,11 +141,11 @@ public sealed class AccountClient
     {
         try
         {
-            var d = await Send("profile", new { }, true);
+            var profile = await Send("profile", new { }, true);
             // A profile for a different nickname is ignored, which guards against a reply arriving
             // after a logout or account switch.
-            if (d.GetProperty("nickname").GetString() == Nickname)
-            { ReadProfile(d); SaveSession(); }
+            if (profile.GetProperty("nickname").GetString() == Nickname)
+            { ReadProfile(profile); SaveSession(); }
         }
         catch (UnauthorizedAccessException)
         { Clear(); throw; }
@@ -158,11 +158,11 @@ public sealed class AccountClient
         using var doc = JsonDocument.Parse(new JsonObject { ["wallet"] = JsonNode.Parse(data.GetProperty("wallet").GetRawText()) }.ToJsonString());
         ReadWallet(doc.RootElement);
     }
-    private void ReadWallet(JsonElement d)
+    private void ReadWallet(JsonElement profile)
     {
         Balance = MonthlyIncome = MonthlyExpense = null;
         WalletMonth = null;
-        if (d.TryGetProperty("wallet", out var w) && w.ValueKind == JsonValueKind.Object
+        if (profile.TryGetProperty("wallet", out var w) && w.ValueKind == JsonValueKind.Object
             && w.TryGetProperty("status", out var status) && status.GetString() == "ready"
             && w.TryGetProperty("balance", out var b) && b.ValueKind == JsonValueKind.Number
             && b.TryGetInt64(out var balance) && balance >= 0

@@ -66,18 +66,18 @@ public sealed class NativeGame
         LauncherService.ValidateSettings(launcherService.Settings);
         // Settings.Server is parsed as host[:port]; with no port the Uri has no default for tcp,
         // so Port becomes -1.
-        var mp = new Uri("tcp://" + launcherService.Settings.Server);
+        var server = new Uri("tcp://" + launcherService.Settings.Server);
         var temp = networkTemp ?? Path.Combine(launcherService.Root, "work", "java-tmp");
         Directory.CreateDirectory(temp);
-        var o = new CmlLib.Core.ProcessBuilder.MLaunchOption
+        var option = new CmlLib.Core.ProcessBuilder.MLaunchOption
         {
             JavaPath = launcherService.JavaPath, MinimumRamMb = 512, MaximumRamMb = launcherService.Settings.MemoryMb,
             Session = new MSession { Username = identity.Name, UUID = identity.Uuid, AccessToken = identity.AccessToken,
                 UserType = identity.AuthenticationRoot is null ? "msa" : "mojang" }, ClientId = identity.ClientId,
-            GameLauncherName = "TorveVia", GameLauncherVersion = "0.2", ServerIp = mp.Host, ServerPort = mp.Port,
+            GameLauncherName = "TorveVia", GameLauncherVersion = "0.2", ServerIp = server.Host, ServerPort = server.Port,
             ScreenWidth = 1280, ScreenHeight = 720
         };
-        o.ExtraJvmArguments = o.ExtraJvmArguments.Concat([
+        option.ExtraJvmArguments = option.ExtraJvmArguments.Concat([
             new CmlLib.Core.ProcessBuilder.MArgument("-Djdk.net.unixdomain.tmpdir=" + temp)]);
         if (identity.AuthenticationRoot is not null)
         {
@@ -90,11 +90,11 @@ public sealed class NativeGame
             // a missing or changed file stops the launch.
             if (!File.Exists(agent) || Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(File.ReadAllBytes(agent))) != "9C7F4343E6C82034958FFB48C14A2CB0C85928BE7283103CE17DA00C6D5A7B10")
                 throw new InvalidDataException("Повреждён модуль авторизации TorveVia.");
-            o.ExtraJvmArguments = o.ExtraJvmArguments.Concat([
+            option.ExtraJvmArguments = option.ExtraJvmArguments.Concat([
                 new CmlLib.Core.ProcessBuilder.MArgument("-javaagent:" + agent + "=" + root.AbsoluteUri)
             ]);
         }
-        return o;
+        return option;
     }
     public async Task Launch(MinecraftIdentity identity, IProgress<(int Percent, string Status)> progress, CancellationToken token)
     {
@@ -250,11 +250,11 @@ public static class PerformanceDefaults
         var lines = existing.Split('\n').Where(l => !values.ContainsKey(l.TrimEnd('\r').Split(':', 2)[0])).ToList();
         lines.AddRange(values.Select(v => v.Key + ":" + v.Value));
         LauncherService.AtomicWrite(optionsPath, string.Join('\n', lines));
-        var iris = Path.Combine(gameDirectory, "config");
-        Directory.CreateDirectory(iris);
-        var irisPath = Path.Combine(iris, "iris.properties");
+        var config = Path.Combine(gameDirectory, "config");
+        Directory.CreateDirectory(config);
+        var irisPath = Path.Combine(config, "iris.properties");
         var existingIris = File.Exists(irisPath) ? File.ReadAllText(irisPath) : "";
-        var irisBackup = Path.Combine(iris, "iris.before-performance-v1.properties");
+        var irisBackup = Path.Combine(config, "iris.before-performance-v1.properties");
         if (File.Exists(irisPath) && !File.Exists(irisBackup)) File.Copy(irisPath, irisBackup, false);
         var irisLines = existingIris.Split('\n')
             .Where(l => !l.TrimStart().StartsWith("enableShaders=") && !l.TrimStart().StartsWith("maxShadowRenderDistance=")).ToList();
