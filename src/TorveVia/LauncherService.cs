@@ -209,7 +209,7 @@ public sealed class LauncherService
             }
             var options = Path.Combine(target, ".minecraft", "options.txt");
             if (!File.Exists(options)) await File.WriteAllTextAsync(options,
-                "lang:ru_ru\nrenderDistance:8\nsimulationDistance:4\nmaxFps:60\nenableVsync:true\ngraphicsMode:0\nrenderClouds:false\nparticles:1\nentityDistanceScaling:0.75\n", token);
+                PerformanceDefaults.Options, token);
             AtomicWrite(Path.Combine(target, "mmc-pack.json"), JsonSerializer.Serialize(new
             {
                 formatVersion = 1,
