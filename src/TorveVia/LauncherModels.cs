@@ -9,10 +9,7 @@ public sealed class ModFile
     [JsonPropertyName("version")] public string Version { get; set; } = "";
     [JsonPropertyName("url")] public string Url { get; set; } = "";
     [JsonPropertyName("hashes")] public Dictionary<string, string> Hashes { get; set; } = new();
-    /// <summary>
-    /// Maps the JSON field "install_client".
-    /// </summary>
-    [JsonPropertyName("install_client")] public bool Client { get; set; }
+    [JsonPropertyName("install_client")] public bool InstallClient { get; set; }
 }
 
 public sealed class PackInfo

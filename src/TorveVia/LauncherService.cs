@@ -152,7 +152,7 @@ public sealed class LauncherService
         // would report as owned. Repairs work in place on the existing profile.
         var target = Installed ? Instance : Path.Combine(Data, "instances", ".torvevia-install-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(Path.Combine(target, ".minecraft", "mods"));
-        var mods = Pack.Mods.Where(m => m.Client).ToList();
+        var mods = Pack.Mods.Where(m => m.InstallClient).ToList();
         try
         {
             using var http = new HttpClient();
@@ -242,7 +242,7 @@ public sealed class LauncherService
     public async Task<int> VerifyAsync(IProgress<(int percent, string status)> progress, CancellationToken token)
     {
         if (!Installed) throw new InvalidOperationException("Сначала установите сборку.");
-        var mods = Pack.Mods.Where(m => m.Client).ToList();
+        var mods = Pack.Mods.Where(m => m.InstallClient).ToList();
         int failures = 0;
         for (var i = 0; i < mods.Count; i++)
         {
