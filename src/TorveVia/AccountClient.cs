@@ -103,24 +103,7 @@ public sealed class AccountClient
         RegisteredAt = profile.TryGetProperty("registeredAt", out var r) ? r.GetDateTimeOffset() : null;
         PlayedSeconds = profile.TryGetProperty("playedSeconds", out var ps) && ps.ValueKind == JsonValueKind.Number ? ps.GetInt64() : null;
         SkinModel = profile.TryGetProperty("skinModel", out var sm) ? sm.GetString() ?? "classic" : "classic";
-        Balance = MonthlyIncome = MonthlyExpense = null;
-        WalletMonth = null;
-        // Wallet figures are shown only when status is "ready" and both balance and income are
-        // non-negative integers that fit in a long. Otherwise all of them stay null.
-        if (profile.TryGetProperty("wallet", out var w) && w.ValueKind == JsonValueKind.Object
-            && w.TryGetProperty("status", out var status) && status.GetString() == "ready"
-            && w.TryGetProperty("balance", out var b) && b.ValueKind == JsonValueKind.Number
-            && b.TryGetInt64(out var balance) && balance >= 0
-            && w.TryGetProperty("income", out var income) && income.ValueKind == JsonValueKind.Number
-            && income.TryGetInt64(out var monthlyIncome) && monthlyIncome >= 0)
-        {
-            Balance = balance;
-            MonthlyIncome = monthlyIncome;
-            MonthlyExpense = w.TryGetProperty("expense", out var expense) && expense.ValueKind == JsonValueKind.Number
-                && expense.TryGetInt64(out var monthlyExpense) && monthlyExpense >= 0
-                ? monthlyExpense : null;
-            WalletMonth = w.TryGetProperty("month", out var month) ? month.GetString() : null;
-        }
+        ReadWallet(profile);
     }
     private void SaveSession()
     {
@@ -162,6 +145,8 @@ public sealed class AccountClient
     {
         Balance = MonthlyIncome = MonthlyExpense = null;
         WalletMonth = null;
+        // Wallet figures are shown only when status is "ready" and both balance and income are
+        // non-negative integers that fit in a long. Otherwise all of them stay null.
         if (profile.TryGetProperty("wallet", out var w) && w.ValueKind == JsonValueKind.Object
             && w.TryGetProperty("status", out var status) && status.GetString() == "ready"
             && w.TryGetProperty("balance", out var b) && b.ValueKind == JsonValueKind.Number
